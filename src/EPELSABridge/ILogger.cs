@@ -1,0 +1,7 @@
+namespace EPELSABridge
+{
+    public interface ILogger
+    {
+        void Log(string mensaje);
+    }
+}
