@@ -177,7 +177,7 @@ namespace EPELSABridge.Services.EPELSA
         public string getDescripcionCodigoRespuesta(long codigo_respuesta, bool error = false)
         {
             string retorno = "";
-            if (codigo_respuesta > 1000)
+            if (codigo_respuesta >= 1000)
             {
                 error = true;
                 retorno = getDescripcionCodigoError(codigo_respuesta);
@@ -1151,7 +1151,7 @@ namespace EPELSABridge.Services.EPELSA
         {
             string fecha = DateTime.Now.ToString("yyyyMMddHHmmssffff");
             var dir = System.AppDomain.CurrentDomain.BaseDirectory;
-            string directory = dir + @"exporta\";
+            string directory = dir + "exporta/";
             string file = directory + fecha + "_" + Cabecera.NTicket + ".json";
             System.IO.DirectoryInfo di = System.IO.Directory.CreateDirectory(directory);
             StreamWriter sw = new StreamWriter(file);
@@ -1172,7 +1172,7 @@ namespace EPELSABridge.Services.EPELSA
 
             string fecha = DateTime.Now.ToString("yyyyMMddHHmmssffff");
             var dir = System.AppDomain.CurrentDomain.BaseDirectory;
-            string directory = dir + @"exporta\enviado\" + directoryPrefix + "_" + directorySuffix + @"\";
+            string directory = dir + "exporta/enviado/" + directoryPrefix + "_" + directorySuffix + "/";
             string file = directory + fecha + "_" + item.Code + ".json";
             System.IO.DirectoryInfo di = System.IO.Directory.CreateDirectory(directory);
             StreamWriter sw = new StreamWriter(file);
