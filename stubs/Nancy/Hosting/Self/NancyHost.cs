@@ -69,7 +69,7 @@ namespace Nancy.Hosting.Self
             }
             catch (Exception ex)
             {
-                response = new Response() { StatusCode = HttpStatusCode.InternalServerError, ContentType = "text/plain; charset=utf-8", Contents = ex.Message };
+                response = TextResponse(HttpStatusCode.InternalServerError, "text/plain", ex.Message);
             }
             byte[] contents = Encoding.UTF8.GetBytes(response.Contents);
             http.Response.StatusCode = (int)response.StatusCode;
@@ -106,10 +106,15 @@ namespace Nancy.Hosting.Self
                         return before;
                     }
                     object result = route.Action(new DynamicDictionary(captures));
-                    return result as Response ?? new Response() { StatusCode = HttpStatusCode.OK, ContentType = "text/html; charset=utf-8", Contents = Convert.ToString(result) };
+                    return result as Response ?? TextResponse(HttpStatusCode.OK, "text/html", Convert.ToString(result));
                 }
             }
-            return new Response() { StatusCode = HttpStatusCode.NotFound, ContentType = "text/plain; charset=utf-8", Contents = "Not found" };
+            return TextResponse(HttpStatusCode.NotFound, "text/plain", "Not found");
+        }
+
+        private static Response TextResponse(HttpStatusCode statusCode, string mediaType, string contents)
+        {
+            return new Response() { StatusCode = statusCode, ContentType = mediaType + "; charset=utf-8", Contents = contents };
         }
     }
 }
