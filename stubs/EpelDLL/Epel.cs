@@ -47,14 +47,24 @@ namespace EpelDLL
             return configurado ? 1 : 0;
         }
 
+        // 43: the price can't be zero
         public int Send_FullItem(Epel_FullItem item)
         {
+            if (item.Price == 0)
+            {
+                return 43;
+            }
             articulos[item.Code] = item;
             return 0;
         }
 
+        // 1002: a lot's code starts at 1
         public int send_Trazabilidad(Trazabilidad lote)
         {
+            if (lote.Code < 1)
+            {
+                return 1002;
+            }
             lotes[lote.Code] = lote;
             return 0;
         }
@@ -103,9 +113,16 @@ namespace EpelDLL
             return IndiceTicket(TicketsPendientes(), tipo) < 0 ? 4 : 0;
         }
 
-        public int ALT_Query_Ticket(int tipo, string ticket)
+        // Hands out the ticket as ALT_Query_Ticket_S does, with its code apart.
+        public int ALT_Query_Ticket(int tipo, ref string ticket)
         {
-            return IndiceTicket(TicketsPendientes(), tipo) < 0 ? 4 : 0;
+            string respuesta = ALT_Query_Ticket_S(tipo);
+            if (respuesta == "4")
+            {
+                return 4;
+            }
+            ticket = respuesta;
+            return 0;
         }
 
         private static string Campo(string texto, int ancho)

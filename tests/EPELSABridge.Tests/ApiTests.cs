@@ -118,7 +118,9 @@ namespace EPELSABridge.Tests
             Assert.Equal("Manzana golden           ", (string)item["Text"]);
             Assert.Equal(199, (int)item["Price"]);
             Assert.Equal("841234567890", (string)item["EAN13"]);
-            Assert.Equal("4", (string)Json("EPELSA/articulo/999" + Scale(5006))["response"]);
+            JObject missing = Json("EPELSA/articulo/999" + Scale(5006));
+            Assert.False((bool)missing["ok"]);
+            Assert.Equal("4", (string)missing["response"]);
         }
 
         [Fact]
@@ -137,6 +139,14 @@ namespace EPELSABridge.Tests
             JObject file = JObject.Parse(File.ReadAllText(Assert.Single(saved)));
             Assert.Equal(102, (int)file["Item"]["Code"]);
             Assert.Equal("L-7", (string)file["Trazabilidad"]["Id"]);
+
+            JObject noPrice = Json("EPELSA/articulo" + Scale(5007), Item(107).Replace("\"199\"", "\"0\""));
+            Assert.False((bool)noPrice["ok"]);
+            Assert.Equal("El precio no puede ser cero", (string)noPrice["error_message"]);
+            JObject noLot = Json("EPELSA/articulo" + Scale(5007), Item(108, "L-0").Replace("\"3\"", "\"0\""));
+            Assert.False((bool)noLot["ok"]);
+            Assert.Equal("Error enviando el lote L-0: Se han intentado enviar datos fuera de rango", (string)noLot["error_message"]);
+            Assert.False((bool)Json("EPELSA/articulo/108" + Scale(5007))["ok"]);
         }
 
         [Fact]
@@ -147,6 +157,11 @@ namespace EPELSABridge.Tests
             Assert.Contains("no se envía el lote L-8 porque ya se ha enviado en esta peticion", log.ToString());
             Assert.Equal(1, log.ToString().Split("EPELSA: sendLote (L-8, 3)").Length - 1);
             Assert.Equal(104, (int)JObject.Parse((string)Json("EPELSA/articulo/104" + Scale(5008))["returnValue"])["Code"]);
+
+            JObject rejected = Json("EPELSA/articulos" + Scale(5008), "[" + Item(109).Replace("\"199\"", "\"0\"") + "," + Item(110) + "]");
+            Assert.False((bool)rejected["ok"]);
+            Assert.Equal("109: El precio no puede ser cero<br/>", (string)rejected["error_message"]);
+            Assert.True((bool)Json("EPELSA/articulo/110" + Scale(5008))["ok"]);
         }
 
         [Fact]
@@ -197,6 +212,15 @@ namespace EPELSABridge.Tests
             JObject none = Json("EPELSA/get-pending-tickets" + Scale(5011));
             Assert.False((bool)none["ok"]);
             Assert.Equal("No hay ningún ticket pendiente", (string)none["error_message"]);
+
+            EPELSASingleton scale = EPELSASingleton.getInstance("127.0.0.1", "5011");
+            File.WriteAllLines(tickets, new[] { "T2" + ticket });
+            Assert.Equal(123, (int)JObject.Parse(scale.getTicketsPendientesALTTicket().response)["NTicket"]);
+            Assert.Equal("No se ha encontrado el dato.", scale.getTicketsPendientesALTTicket().error_message);
+            // Epel_CabTick is an embedded interop type, which only the service's own assembly can name
+            dynamic service = scale;
+            JArray lines = JArray.Parse((string)service.getTicketAsDictionary(service.convertTicketStrToCabTick("T2" + ticket))["lines"]);
+            Assert.Equal("101", (string)lines[0]["Item_Code"]);
         }
 
         [Fact]

@@ -6,6 +6,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text;
 
@@ -65,6 +66,7 @@ namespace EPELSABridge.Services.EPELSA
             return (T)data[clave];
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static EPELSASingleton getInstance(string ip, string port)
         {
             if (_instance == null)
@@ -437,6 +439,7 @@ namespace EPELSABridge.Services.EPELSA
                     retorno = "OK, configurado Path de Red";
                     break;
                 default:
+                    error = resultado >= 1000;
                     retorno = getDescripcionCodigoRespuesta(resultado, error);
                     break;
             }
@@ -477,7 +480,7 @@ namespace EPELSABridge.Services.EPELSA
                 }
 
                 response = enlace.Query_Item_GA(int.Parse(codigo), 0);
-                bool error = false;
+                bool error = response.Length <= 80;
                 Epel_FullItem returnValue = new Epel_FullItem();
 
                 if (response.Length > 80)
@@ -706,7 +709,10 @@ namespace EPELSABridge.Services.EPELSA
 
                     long resultado = 0;
                     resultado = enlace.Send_FullItem(item);
-                    respuesta = getDescripcionCodigoRespuesta(resultado, error);
+                    if (resultado != 0)
+                    {
+                        respuesta += item.Code + ": " + getDescripcionCodigoRespuesta(resultado, error) + "<br/>";
+                    }
 
                     LANTAVIASingleton.Instance.Log("EPELSA: sendItem " + item.Code + " finalizado");
 
@@ -721,7 +727,7 @@ namespace EPELSABridge.Services.EPELSA
                 {
                     returnValue = returnValues,
                     error_message = respuesta.ToUtf8(),
-                    ok = true
+                    ok = respuesta.Equals("")
                 };
             }
             catch (Exception ex)
@@ -772,7 +778,7 @@ namespace EPELSABridge.Services.EPELSA
                 {
                     returnValue = JsonConvert.SerializeObject(item) + "<br/><br/>" + JsonConvert.SerializeObject(trazabilidad),
                     error_message = respuesta.ToUtf8(),
-                    ok = true
+                    ok = resultado == 0
                 };
             }
             catch (Exception ex)
@@ -812,6 +818,10 @@ namespace EPELSABridge.Services.EPELSA
             resultado = enlace.send_Trazabilidad(trazabilidad1);
             respuesta = getDescripcionCodigoRespuesta(resultado, error);
             respuesta_descripcion = getDescripcionCodigoRespuesta(resultado, error);
+            if (resultado != 0)
+            {
+                throw new Exception("Error enviando el lote " + lote + ": " + respuesta);
+            }
 
             return trazabilidad1;
         }
@@ -953,12 +963,13 @@ namespace EPELSABridge.Services.EPELSA
 
                 }
                 string responseStr = "";
-                response = enlace.ALT_Query_Ticket(tipo_ticket, responseStr);
+                response = enlace.ALT_Query_Ticket(tipo_ticket, ref responseStr);
                 string respuesta = getDescripcionCodigoRespuesta(response, true);
-                if (error != 0)
+                if (response != 0)
                 {
                     throw new Exception(respuesta);
                 }
+                cabecera = convertTicketStrToCabTick(responseStr);
                 //PRUEBA PARA PASO DE TICKET A JSON
                 string ticketsJson = JsonConvert.SerializeObject(cabecera);
                 saveResponseToFile(cabecera, ticketsJson);
@@ -974,7 +985,7 @@ namespace EPELSABridge.Services.EPELSA
                 return new ElementosResultado()
                 {
                     error_message = ex.Message.ToUtf8(),
-                    response = (error + "").ToUtf8(),
+                    response = (response + "").ToUtf8(),
                     ok = false
                 };
             }
@@ -1096,7 +1107,7 @@ namespace EPELSABridge.Services.EPELSA
                 }
 
             }
-            ticket.Add("lines", lineasticket.ToString());
+            ticket.Add("lines", JsonConvert.SerializeObject(lineasticket));
 
             return ticket;
         }
