@@ -75,9 +75,7 @@ namespace EPELSABridge.Services.EPELSA
             }
 
             string key = ip + ":" + port;
-            bool _key = _instance.ContainsKey(key);
-
-            if (!_key)
+            if (!_instance.ContainsKey(key))
             {
                 _instance.Add(key, new EPELSASingleton(ip, port));
             }
@@ -802,28 +800,25 @@ namespace EPELSABridge.Services.EPELSA
             }
             long resultado = 0;
             string respuesta = "";
-            string respuesta_descripcion = "";
             bool error = true;
-            Trazabilidad trazabilidad1 = new Trazabilidad();
-            trazabilidad1.Code = idTrazabilidad;
-            trazabilidad1.Id = lote;
+            Trazabilidad trazabilidad = new Trazabilidad();
+            trazabilidad.Code = idTrazabilidad;
+            trazabilidad.Id = lote;
             List<string> lineas = new List<string>();
             for (int i = 0; i <= 40; i++)
             {
-                string linea = lote;
-                lineas.Add(linea);
+                lineas.Add(lote);
             }
-            trazabilidad1.DescTraza = lineas.ToArray();
+            trazabilidad.DescTraza = lineas.ToArray();
 
-            resultado = enlace.send_Trazabilidad(trazabilidad1);
+            resultado = enlace.send_Trazabilidad(trazabilidad);
             respuesta = getDescripcionCodigoRespuesta(resultado, error);
-            respuesta_descripcion = getDescripcionCodigoRespuesta(resultado, error);
             if (resultado != 0)
             {
                 throw new Exception("Error enviando el lote " + lote + ": " + respuesta);
             }
 
-            return trazabilidad1;
+            return trazabilidad;
         }
 
         private Epel_FullItem parseItemFromHashtable(Hashtable data)
@@ -839,8 +834,6 @@ namespace EPELSABridge.Services.EPELSA
             byte[] isoBytes = Encoding.Convert(utf8, iso, utfBytes);
 
             string Text = iso.GetString(isoBytes);
-
-            int lMix = 1;
 
             item.Code = AccesoDatos.ToInt(getValue(data, "Code", "0"));
             item.Plu = AccesoDatos.ToInt(getValue(data, "Plu", "0"));
@@ -871,7 +864,7 @@ namespace EPELSABridge.Services.EPELSA
             string desc_nombre = nombre_2 + nombre_3 + desc_adicionales;
 
             string ingredientes_en_DESC2040 = getValue(data, "ingredientes_en_DESC2040", "0");
-            bool ingredientes_en_DESC2040_bool = (ingredientes_en_DESC2040.Equals("1") ? true : false);
+            bool ingredientes_en_DESC2040_bool = ingredientes_en_DESC2040.Equals("1");
 
             List<string> descripcion_1 = new List<string>();
             List<string> descripcion_2 = new List<string>();
@@ -952,7 +945,6 @@ namespace EPELSABridge.Services.EPELSA
         {
             LANTAVIASingleton.Instance.Log("EPELSA: get-pending-tickets");
             int response = 0;
-            int error = 0;
             try
             {
                 Epel_CabTick cabecera = new Epel_CabTick();
@@ -1164,7 +1156,7 @@ namespace EPELSABridge.Services.EPELSA
             var dir = System.AppDomain.CurrentDomain.BaseDirectory;
             string directory = dir + "exporta/";
             string file = directory + fecha + "_" + Cabecera.NTicket + ".json";
-            System.IO.DirectoryInfo di = System.IO.Directory.CreateDirectory(directory);
+            Directory.CreateDirectory(directory);
             StreamWriter sw = new StreamWriter(file);
             sw.Write(ticketsJson);
             sw.Close();
@@ -1185,7 +1177,7 @@ namespace EPELSABridge.Services.EPELSA
             var dir = System.AppDomain.CurrentDomain.BaseDirectory;
             string directory = dir + "exporta/enviado/" + directoryPrefix + "_" + directorySuffix + "/";
             string file = directory + fecha + "_" + item.Code + ".json";
-            System.IO.DirectoryInfo di = System.IO.Directory.CreateDirectory(directory);
+            Directory.CreateDirectory(directory);
             StreamWriter sw = new StreamWriter(file);
             sw.Write(itemTrazabilidadJson);
             sw.Close();
