@@ -59,29 +59,25 @@ namespace EPELSABridge.Services.EPELSA
 
             Get["/test"] = x =>
             {
-                string test = "";
-                test = EPELSASingleton.getInstance(getIpFromRequest(), getPuertoFromRequest()).TestBalanza();
+                string test = EPELSASingleton.getInstance(getIpFromRequest(), getPuertoFromRequest()).TestBalanza();
                 return test;
             };
 
             Get["/status"] = x =>
             {
-                EPELSASingleton.Resultado result = null;
-                result = EPELSASingleton.getInstance(getIpFromRequest(), getPuertoFromRequest()).getStatus();
+                EPELSASingleton.Resultado result = EPELSASingleton.getInstance(getIpFromRequest(), getPuertoFromRequest()).getStatus();
                 return Response.AsJson(result, HttpStatusCode.OK);
             };
 
             Get["/init"] = x =>
             {
-                EPELSASingleton.Resultado result = null;
-                result = EPELSASingleton.getInstance(getIpFromRequest(), getPuertoFromRequest()).inicializaConexion();
+                EPELSASingleton.Resultado result = EPELSASingleton.getInstance(getIpFromRequest(), getPuertoFromRequest()).inicializaConexion();
                 return Response.AsJson(result, HttpStatusCode.OK);
             };
 
             Get["/stop"] = x =>
             {
-                EPELSASingleton.Resultado result = null;
-                result = EPELSASingleton.getInstance(getIpFromRequest(), getPuertoFromRequest()).stopBalanza();
+                EPELSASingleton.Resultado result = EPELSASingleton.getInstance(getIpFromRequest(), getPuertoFromRequest()).stopBalanza();
                 return Response.AsJson(result, HttpStatusCode.OK);
             };
             Get["/articulo/all"] = x =>
@@ -93,36 +89,31 @@ namespace EPELSABridge.Services.EPELSA
 
             Get["/articulo/{id}"] = parameters =>
             {
-                EPELSASingleton.ElementosResultado result = null;
-                result = EPELSASingleton.getInstance(getIpFromRequest(), getPuertoFromRequest()).getArticulo(parameters.id);
+                EPELSASingleton.ElementosResultado result = EPELSASingleton.getInstance(getIpFromRequest(), getPuertoFromRequest()).getArticulo(parameters.id);
                 return Response.AsJson(result, HttpStatusCode.OK);
             };
 
             Post["/SendKey"] = x =>
             {
-                EPELSASingleton.Resultado result = null;
-                result = EPELSASingleton.getInstance(getIpFromRequest(), getPuertoFromRequest()).sendKey(_request);
+                EPELSASingleton.Resultado result = EPELSASingleton.getInstance(getIpFromRequest(), getPuertoFromRequest()).sendKey(_request);
                 return Response.AsJson(result, HttpStatusCode.OK);
             };
 
             Post["/articulo"] = x =>
             {
-                EPELSASingleton.Resultado result = null;
-                result = EPELSASingleton.getInstance(getIpFromRequest(), getPuertoFromRequest()).sendItem(_request);
+                EPELSASingleton.Resultado result = EPELSASingleton.getInstance(getIpFromRequest(), getPuertoFromRequest()).sendItem(_request);
                 return Response.AsJson(result, HttpStatusCode.OK);
             };
 
             Post["/articulos"] = x =>
             {
-                EPELSASingleton.Resultado result = null;
-                result = EPELSASingleton.getInstance(getIpFromRequest(), getPuertoFromRequest()).sendItems(_request);
+                EPELSASingleton.Resultado result = EPELSASingleton.getInstance(getIpFromRequest(), getPuertoFromRequest()).sendItems(_request);
                 return Response.AsJson(result, HttpStatusCode.OK);
             };
 
             Post["/DeleteArticulo"] = x =>
             {
-                EPELSASingleton.Resultado result = null;
-                result = EPELSASingleton.getInstance(getIpFromRequest(), getPuertoFromRequest()).deleteArticulo(_request);
+                EPELSASingleton.Resultado result = EPELSASingleton.getInstance(getIpFromRequest(), getPuertoFromRequest()).deleteArticulo(_request);
                 return Response.AsJson(result, HttpStatusCode.OK);
             };
 

@@ -97,7 +97,6 @@ namespace EPELSABridge.Services.EPELSA
         public Resultado inicializaConexion()
         {
             LANTAVIASingleton.Instance.Log("EPELSA: inicializaConexion");
-            long configure = 0;
             string respuesta = "";
             if (Program.Fake)
             {
@@ -111,7 +110,7 @@ namespace EPELSABridge.Services.EPELSA
             LANTAVIASingleton.Instance.Log("Iniciando conexión TCP con la balanza en " + conexion);
             balanza_configurada = false;
             // TCP: 0,0,IP:Puerto  --    RS-232: 1,Puerto,Velocidad,PuertoCom
-            configure = enlace.Configure(0, 0, conexion);
+            long configure = enlace.Configure(0, 0, conexion);
 
             switch (configure)
             {
@@ -705,8 +704,7 @@ namespace EPELSABridge.Services.EPELSA
                         item.sendTraza = 0;
                     }
 
-                    long resultado = 0;
-                    resultado = enlace.Send_FullItem(item);
+                    long resultado = enlace.Send_FullItem(item);
                     if (resultado != 0)
                     {
                         respuesta += item.Code + ": " + getDescripcionCodigoRespuesta(resultado, error) + "<br/>";
@@ -765,8 +763,7 @@ namespace EPELSABridge.Services.EPELSA
                     item.sendTraza = 0;
                 }
 
-                long resultado = 0;
-                resultado = enlace.Send_FullItem(item);
+                long resultado = enlace.Send_FullItem(item);
                 respuesta = getDescripcionCodigoRespuesta(resultado, error);
 
                 //Guardar artículo y trazabilidad en un fichero
@@ -798,8 +795,6 @@ namespace EPELSABridge.Services.EPELSA
             {
                 inicializaConexion();
             }
-            long resultado = 0;
-            string respuesta = "";
             bool error = true;
             Trazabilidad trazabilidad = new Trazabilidad();
             trazabilidad.Code = idTrazabilidad;
@@ -811,8 +806,8 @@ namespace EPELSABridge.Services.EPELSA
             }
             trazabilidad.DescTraza = lineas.ToArray();
 
-            resultado = enlace.send_Trazabilidad(trazabilidad);
-            respuesta = getDescripcionCodigoRespuesta(resultado, error);
+            long resultado = enlace.send_Trazabilidad(trazabilidad);
+            string respuesta = getDescripcionCodigoRespuesta(resultado, error);
             if (resultado != 0)
             {
                 throw new Exception("Error enviando el lote " + lote + ": " + respuesta);
