@@ -14,7 +14,7 @@ namespace EPELSABridge.Services.EPELSA
 {
     public class EPELSASingleton
     {
-        private static Hashtable _instance = null;
+        private static Hashtable _instances = null;
         Header request_header = null;
         bool balanza_configurada = false;
         string error_enlace_balanza = "";
@@ -69,28 +69,28 @@ namespace EPELSABridge.Services.EPELSA
         [MethodImpl(MethodImplOptions.Synchronized)]
         public static EPELSASingleton getInstance(string ip, string port)
         {
-            if (_instance == null)
+            if (_instances == null)
             {
-                _instance = new Hashtable();
+                _instances = new Hashtable();
             }
 
             string key = ip + ":" + port;
-            if (!_instance.ContainsKey(key))
+            if (!_instances.ContainsKey(key))
             {
-                _instance.Add(key, new EPELSASingleton(ip, port));
+                _instances.Add(key, new EPELSASingleton(ip, port));
             }
 
-            return (EPELSASingleton)_instance[key];
+            return (EPELSASingleton)_instances[key];
         }
 
         public static Hashtable getInstances()
         {
-            if (_instance == null)
+            if (_instances == null)
             {
-                _instance = new Hashtable();
+                _instances = new Hashtable();
             }
 
-            return _instance;
+            return _instances;
         }
 
 
@@ -531,13 +531,13 @@ namespace EPELSABridge.Services.EPELSA
         public Resultado sendKey(LANTAVIARequest request)
         {
             LANTAVIASingleton.Instance.Log("EPELSA: sendKey");
-            Hashtable get = request.getData();
+            Hashtable data = request.getData();
 
-            int plu = AccesoDatos.ToInt(getValue(get, "plu", "0"));
-            int key = AccesoDatos.ToInt(getValue(get, "key", "1"));
+            int plu = AccesoDatos.ToInt(getValue(data, "plu", "0"));
+            int key = AccesoDatos.ToInt(getValue(data, "key", "1"));
 
-            int balanza = AccesoDatos.ToInt(getValue(get, "balanza", "0"));
-            int stopBalanza = AccesoDatos.ToInt(getValue(get, "stopBalanza", "1"));
+            int balanza = AccesoDatos.ToInt(getValue(data, "balanza", "0"));
+            int stopBalanza = AccesoDatos.ToInt(getValue(data, "stopBalanza", "1"));
 
             long resultado = 0;
             string retorno = "";
@@ -590,16 +590,16 @@ namespace EPELSABridge.Services.EPELSA
             try
             {
                 LANTAVIASingleton.Instance.Log("EPELSA: deleteArticulo");
-                Hashtable get = request.getData();
+                Hashtable data = request.getData();
 
-                int plu = AccesoDatos.ToInt(getValue(get, "plu", "0"));
+                int plu = AccesoDatos.ToInt(getValue(data, "plu", "0"));
 
-                int balanza = AccesoDatos.ToInt(getValue(get, "balanza", "0"));
+                int balanza = AccesoDatos.ToInt(getValue(data, "balanza", "0"));
 
                 long resultado = 0;
                 string retorno = "";
                 bool error = true;
-                int stopBalanza = AccesoDatos.ToInt(getValue(get, "stopBalanza", "1"));
+                int stopBalanza = AccesoDatos.ToInt(getValue(data, "stopBalanza", "1"));
                 if (stopBalanza == 1)
                 {
                     this.stopBalanza();
