@@ -1056,8 +1056,8 @@ namespace EPELSABridge.Services.EPELSA
             ticket.Add("nLines", cabecera.nLines.ToString());
             ticket.Add("positive", cabecera.positive.ToString());
             ticket.Add("amount", cabecera.amount.ToString());
-            ticket.Add("Hour", Convert.ToString (cabecera.Hour));
-            ticket.Add("date", Convert.ToString(cabecera.date));
+            ticket.Add("Hour", cabecera.Hour);
+            ticket.Add("date", cabecera.date);
             ticket.Add("Cancelled", cabecera.Cancelled.ToString());
             ticket.Add("P1", cabecera.P1.ToString());
             ticket.Add("P2", cabecera.P2.ToString());
